@@ -1,0 +1,42 @@
+using System;
+using System.Text;
+using System.Security.Cryptography;
+
+namespace DotASellAuth
+{
+    static class Tiks
+    {
+        public static long ConvertDateTimeInt(System.DateTime time)
+        {
+            System.DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1, 0, 0, 0, 0));
+            long t = (time.Ticks - startTime.Ticks) / 10000000;   //除10000000调整为10位
+            return t;
+        }
+
+        public static long ConvertDateTimeInt()
+        {
+            System.DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1, 0, 0, 0, 0));
+            long t = (DateTime.Now.Ticks - startTime.Ticks) / 10000000;   //除10000000调整为10位
+            return t;
+        }
+
+        public static string Sha1Ss2s(object inputstr)
+        {
+            SHA1CryptoServiceProvider sCSP = new SHA1CryptoServiceProvider();
+            byte[] bytes_in = UTF8Encoding.UTF8.GetBytes(inputstr.ToString());
+            byte[] bytes_out = sCSP.ComputeHash(bytes_in);
+            sCSP.Clear();
+            return BitConverter.ToString(bytes_out).Replace("-", "");
+
+        }
+
+        public static string MD5s2s(object inputstr)
+        {
+            MD5CryptoServiceProvider sCSP = new MD5CryptoServiceProvider();
+            byte[] bytes_in = UTF8Encoding.UTF8.GetBytes(inputstr.ToString());
+            byte[] bytes_out = sCSP.ComputeHash(bytes_in);
+            sCSP.Clear();
+            return BitConverter.ToString(bytes_out).Replace("-", "");
+        }
+    }
+}
