@@ -1,8 +1,16 @@
+using System.Net;
+using System.Net.Sockets;
 using DotASellAuth;
 using Xunit;
 
-public class HttpAuthTests
+// One class, so that the tests that share WebRequest.DefaultWebProxy run one after another.
+public class HttpAuthTests : IClassFixture<AuthServerFixture>
 {
+    public HttpAuthTests(AuthServerFixture server)
+    {
+        WebRequest.DefaultWebProxy = server.Proxy;
+    }
+
     [Theory]
     [InlineData("ab-c", "0123456789", ErrorStatus.InactivedUser, "Account can be only spelt with numbers and letters")]
     [InlineData("ab", "0123456789", ErrorStatus.InactivedUser, "Length of the account should not be less than 3 bytes")]
@@ -15,5 +23,41 @@ public class HttpAuthTests
         Assert.False(result.IsSuccess);
         Assert.Equal(status, result.ErorrStatu);
         Assert.Equal(message, result.ErorrMsg);
+    }
+
+    [Fact]
+    public void GoodLoginAnswersAToken()
+    {
+        var result = new HttpAuth().CheckAuth("alice", "alicepass01");
+
+        Assert.True(result.IsSuccess);
+        Assert.Equal(ErrorStatus.Successfully, result.ErorrStatu);
+        Assert.NotEmpty(result.token);
+    }
+
+    [Theory]
+    [InlineData("nobody", "alicepass01", ErrorStatus.NoSuchUser)]
+    [InlineData("alice", "wrongpass01", ErrorStatus.InvalidPassword)]
+    public void ServerRefusalsAnswerItsError(string account, string password, ErrorStatus status)
+    {
+        var result = new HttpAuth().CheckAuth(account, password);
+
+        Assert.False(result.IsSuccess);
+        Assert.Equal(status, result.ErorrStatu);
+        Assert.Empty(result.token);
+    }
+
+    [Fact]
+    public void NothingListeningAnswersRemoteSeverError()
+    {
+        var unused = new TcpListener(IPAddress.Loopback, 0);
+        unused.Start();
+        WebRequest.DefaultWebProxy = new WebProxy("http://" + unused.LocalEndpoint);
+        unused.Stop();
+
+        var result = new HttpAuth().CheckAuth("alice", "alicepass01");
+
+        Assert.False(result.IsSuccess);
+        Assert.Equal(ErrorStatus.RemoteSeverError, result.ErorrStatu);
     }
 }

@@ -1,0 +1,35 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Threading.Tasks;
+
+// Starts the account server's stand-in (stubs/AuthServer, built beside the tests) on a free loopback port.
+public class AuthServerFixture : IDisposable
+{
+    private readonly Process server;
+
+    public WebProxy Proxy { get; }
+
+    public AuthServerFixture()
+    {
+        server = Process.Start(new ProcessStartInfo("dotnet", "AuthServer.dll --urls http://127.0.0.1:0")
+        {
+            WorkingDirectory = AppContext.BaseDirectory,
+            RedirectStandardOutput = true,
+        })!;
+        var address = new TaskCompletionSource<string>();
+        server.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data == null) address.TrySetException(new Exception("The account server's stand-in did not start"));
+            else if (e.Data.Contains("Now listening on: ")) address.TrySetResult(e.Data.Split("Now listening on: ")[1].Trim());
+        };
+        server.BeginOutputReadLine();
+        Proxy = new WebProxy(address.Task.Result);
+    }
+
+    public void Dispose()
+    {
+        server.Kill();
+        server.WaitForExit();
+    }
+}
