@@ -1,9 +1,11 @@
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using DotASellAuth;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
-// One class, so that the tests that share WebRequest.DefaultWebProxy run one after another.
+// One class, so that the tests that share WebRequest.DefaultWebProxy and LocalEvidence.json run one after another.
 public class HttpAuthTests : IClassFixture<AuthServerFixture>
 {
     public HttpAuthTests(AuthServerFixture server)
@@ -59,5 +61,23 @@ public class HttpAuthTests : IClassFixture<AuthServerFixture>
 
         Assert.False(result.IsSuccess);
         Assert.Equal(ErrorStatus.RemoteSeverError, result.ErorrStatu);
+    }
+
+    [Fact]
+    public void LocalEvidenceHoldsTheLoginOnThisMachine()
+    {
+        File.Delete("LocalEvidence.json");
+        Assert.False(new HttpAuth().CheckLocalAuthFile());
+
+        var result = new HttpAuth().CheckAuth("alice", "alicepass01", true);
+        Assert.True(result.IsSuccess);
+        var saved = JObject.Parse(File.ReadAllText("LocalEvidence.json"));
+        Assert.Equal("alice", (string)saved["account"]);
+        Assert.Equal(result.token, (string)saved["token"]);
+        Assert.True(new HttpAuth().CheckLocalAuthFile());
+
+        saved["token"] = "0" + result.token;
+        File.WriteAllText("LocalEvidence.json", saved.ToString());
+        Assert.False(new HttpAuth().CheckLocalAuthFile());
     }
 }
