@@ -19,8 +19,8 @@ namespace DotASellAuth
             [JsonProperty("cryptograph")]
             public string cryptograph = "";
         }
-        private const string gethashURL = "http://auth.example/auther/gethash.php";
-        private const string authURL = "http://auth.example/auther/auth.php";
+        private const string gethashURL = "https://auth.example/auther/gethash.php";
+        private const string authURL = "https://auth.example/auther/auth.php";
         /// <summary>
         /// 去服务器申请哈希值
         /// </summary>

@@ -1,9 +1,13 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 
-// Starts the account server's stand-in (stubs/AuthServer, built beside the tests) on a free loopback port.
+// Starts the account server's stand-in (stubs/AuthServer, built beside the tests) on a free loopback port,
+// and trusts the certificate that it made for auth.example.
 public class AuthServerFixture : IDisposable
 {
     private readonly Process server;
@@ -24,7 +28,10 @@ public class AuthServerFixture : IDisposable
             else if (e.Data.Contains("Now listening on: ")) address.TrySetResult(e.Data.Split("Now listening on: ")[1].Trim());
         };
         server.BeginOutputReadLine();
-        Proxy = new WebProxy(address.Task.Result);
+        Proxy = new WebProxy(address.Task.Result.Replace("https:", "http:"));
+        var certificate = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "auth.example.pem")));
+        ServicePointManager.ServerCertificateValidationCallback = (_, presented, _, errors) =>
+            errors == SslPolicyErrors.None || presented.GetCertHashString() == certificate.GetCertHashString();
     }
 
     public void Dispose()
