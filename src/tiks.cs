@@ -8,15 +8,15 @@ namespace DotASellAuth
     {
         public static long ConvertDateTimeInt(System.DateTime time)
         {
-            System.DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1, 0, 0, 0, 0));
-            long t = (time.Ticks - startTime.Ticks) / 10000000;   //除10000000调整为10位
+            System.DateTime startTime = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
+            long t = (time.ToUniversalTime().Ticks - startTime.Ticks) / 10000000;   //除10000000调整为10位
             return t;
         }
 
         public static long ConvertDateTimeInt()
         {
-            System.DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1, 0, 0, 0, 0));
-            long t = (DateTime.Now.Ticks - startTime.Ticks) / 10000000;   //除10000000调整为10位
+            System.DateTime startTime = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
+            long t = (DateTime.UtcNow.Ticks - startTime.Ticks) / 10000000;   //除10000000调整为10位
             return t;
         }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -35,6 +37,26 @@ public class HttpAuthTests : IClassFixture<AuthServerFixture>
         Assert.True(result.IsSuccess);
         Assert.Equal(ErrorStatus.Successfully, result.ErorrStatu);
         Assert.NotEmpty(result.token);
+    }
+
+    [Fact]
+    public void LoginWorksOnSummerTime()
+    {
+        // Sydney is on summer time from October to April and Berlin from March to October; neither was in 1970
+        foreach (var zone in new[] { "Australia/Sydney", "Europe/Berlin" })
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            CultureInfo.CurrentCulture.ClearCachedData();
+            try
+            {
+                Assert.True(new HttpAuth().CheckAuth("alice", "alicepass01").IsSuccess);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                CultureInfo.CurrentCulture.ClearCachedData();
+            }
+        }
     }
 
     [Theory]
