@@ -28,6 +28,7 @@ public class AuthServerFixture : IDisposable
             else if (e.Data.Contains("Now listening on: ")) address.TrySetResult(e.Data.Split("Now listening on: ")[1].Trim());
         };
         server.BeginOutputReadLine();
+        // it lists its address as https, but takes the CONNECT in plain text
         Proxy = new WebProxy(address.Task.Result.Replace("https:", "http:"));
         var certificate = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "auth.example.pem")));
         ServicePointManager.ServerCertificateValidationCallback = (_, presented, _, errors) =>

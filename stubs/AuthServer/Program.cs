@@ -8,9 +8,9 @@ using System.Collections.Concurrent;
 using System.IO.Pipelines;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Microsoft.AspNetCore.Connections;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Connections;
 
 var users = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "users.json")))!;
 var sessions = new ConcurrentDictionary<string, (string Account, string Salt)>();
