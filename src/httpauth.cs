@@ -26,7 +26,7 @@ namespace DotASellAuth
         /// </summary>
         /// <param name="UserName"></param>
         /// <returns></returns>
-        HashResponed GetHashCode(string UserName)
+        HashResponed RequestHashCode(string UserName)
         {
             var result = new HashResponed() { HashCode = "", IsSuccess = false, ErorrStatu = ErrorStatus.UnknownError };
             try
@@ -122,7 +122,7 @@ namespace DotASellAuth
 
             try
             {
-                HashResponed hashresult = GetHashCode(account);
+                HashResponed hashresult = RequestHashCode(account);
                 if (!hashresult.IsSuccess)
                 {
                     logresult.ErorrStatu = hashresult.ErorrStatu;
@@ -219,8 +219,8 @@ namespace DotASellAuth
                 {
                     var localtxt = File.ReadAllText("LocalEvidence.json");
                     var localdata = JsonConvert.DeserializeObject<LocalEvidence>(localtxt);
-                    var mac = new MachineCode();
-                    return mac.CheckEvidence(localdata.account, localdata.token, localdata.cryptograph);
+                    var mcode = new MachineCode();
+                    return mcode.CheckEvidence(localdata.account, localdata.token, localdata.cryptograph);
                 }
                 return false;
             }

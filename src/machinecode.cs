@@ -31,7 +31,7 @@ namespace DotASellAuth
         /// <returns></returns>
         public string GetMachineCode()
         {
-            return Tiks.Sha1Ss2s(GetCpuInfo() + GetHDid() + GetMoAddress()).ToLower();
+            return Tiks.Sha1Ss2s(GetCpuInfo() + GetHDid() + GetMacAddress()).ToLower();
         }
         /// <summary>
         /// 获取cpu序列号
@@ -71,21 +71,21 @@ namespace DotASellAuth
         /// 获取网卡硬件地址
         /// </summary>
         /// <returns></returns>
-        private string GetMoAddress()
+        private string GetMacAddress()
         {
-            string MoAddress = " ";
+            string MacAddress = " ";
             using (ManagementClass cimobject2 = new ManagementClass("Win32_NetworkAdapterConfiguration"))
             {
                 foreach (ManagementObject mo2 in cimobject2.GetInstances())
                 {
                     if ((bool)mo2["IPEnabled"] == true)
                     {
-                        MoAddress = mo2["MacAddress"].ToString();
+                        MacAddress = mo2["MacAddress"].ToString();
                     }
                     mo2.Dispose();
                 }
             }
-            return MoAddress.ToString();
+            return MacAddress.ToString();
         }
 
     }
