@@ -31,11 +31,11 @@ namespace DotASellAuth
             var result = new HashResponed() { HashCode = "", IsSuccess = false, ErorrStatu = ErrorStatus.UnknownError };
             try
             {
-                HttpWebRequest wqt = (HttpWebRequest)WebRequest.Create(gethashURL);
-                wqt.Timeout = 15000;
-                wqt.Method = "POST";
-                wqt.ContentType = "application/x-www-form-urlencoded";
-                Stream newStream = wqt.GetRequestStream();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(gethashURL);
+                request.Timeout = 15000;
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                Stream newStream = request.GetRequestStream();
                 StreamWriter writeItems = new StreamWriter(newStream);
 
                 var token = Tiks.ConvertDateTimeInt();
@@ -48,7 +48,7 @@ namespace DotASellAuth
                 writeItems.Close();
                 newStream.Close();
 
-                Stream myResponseStream = ((HttpWebResponse)wqt.GetResponse()).GetResponseStream();
+                Stream myResponseStream = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
                 StreamReader allMyResponseStream = new StreamReader(myResponseStream, Encoding.GetEncoding("utf-8"));
 
                 string retString = allMyResponseStream.ReadToEnd();
@@ -139,11 +139,11 @@ namespace DotASellAuth
                 var pscry = Tiks.MD5s2s(password + hashcode).ToLower();
                 var confusedhash = Tiks.Sha1Ss2s(tokencry + pscry + sessionid);
 
-                HttpWebRequest wqt = (HttpWebRequest)WebRequest.Create(authURL);
-                wqt.Timeout = 15000;
-                wqt.Method = "POST";
-                wqt.ContentType = "application/x-www-form-urlencoded";
-                Stream newStream = wqt.GetRequestStream();
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(authURL);
+                request.Timeout = 15000;
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded";
+                Stream newStream = request.GetRequestStream();
                 StreamWriter writeItems = new StreamWriter(newStream);
 
                 string needPostItems = "account=" + account + "&confusedhash=" + confusedhash + "&sessionid=" + sessionid;
@@ -152,7 +152,7 @@ namespace DotASellAuth
                 writeItems.Close();
                 newStream.Close();
 
-                Stream myResponseStream = ((HttpWebResponse)wqt.GetResponse()).GetResponseStream();
+                Stream myResponseStream = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
                 StreamReader allMyResponseStream = new StreamReader(myResponseStream, Encoding.GetEncoding("utf-8"));
 
                 string retString = allMyResponseStream.ReadToEnd();
