@@ -48,7 +48,7 @@ namespace DotASellAuth
                 writeItems.Close();
                 newStream.Close();
 
-                Stream myResponseStream = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
+                Stream myResponseStream = request.GetResponse().GetResponseStream();
                 StreamReader allMyResponseStream = new StreamReader(myResponseStream, Encoding.GetEncoding("utf-8"));
 
                 string retString = allMyResponseStream.ReadToEnd();
@@ -152,7 +152,7 @@ namespace DotASellAuth
                 writeItems.Close();
                 newStream.Close();
 
-                Stream myResponseStream = ((HttpWebResponse)request.GetResponse()).GetResponseStream();
+                Stream myResponseStream = request.GetResponse().GetResponseStream();
                 StreamReader allMyResponseStream = new StreamReader(myResponseStream, Encoding.GetEncoding("utf-8"));
 
                 string retString = allMyResponseStream.ReadToEnd();

@@ -48,7 +48,7 @@ namespace DotASellAuth
                     mo.Dispose();
                 }
             }
-            return cpuInfo.ToString();
+            return cpuInfo;
         }
         /// <summary>
         /// 获取硬盘ID
@@ -78,14 +78,14 @@ namespace DotASellAuth
             {
                 foreach (ManagementObject mo2 in cimobject2.GetInstances())
                 {
-                    if ((bool)mo2["IPEnabled"] == true)
+                    if ((bool)mo2["IPEnabled"])
                     {
                         MacAddress = mo2["MacAddress"].ToString();
                     }
                     mo2.Dispose();
                 }
             }
-            return MacAddress.ToString();
+            return MacAddress;
         }
 
     }

@@ -9,15 +9,13 @@ namespace DotASellAuth
         public static long ConvertDateTimeInt(System.DateTime time)
         {
             System.DateTime startTime = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
-            long t = (time.ToUniversalTime().Ticks - startTime.Ticks) / 10000000;   //除10000000调整为10位
-            return t;
+            return (time.ToUniversalTime().Ticks - startTime.Ticks) / TimeSpan.TicksPerSecond;   //除10000000调整为10位
         }
 
         public static long ConvertDateTimeInt()
         {
             System.DateTime startTime = new System.DateTime(1970, 1, 1, 0, 0, 0, 0);
-            long t = (DateTime.UtcNow.Ticks - startTime.Ticks) / 10000000;   //除10000000调整为10位
-            return t;
+            return (DateTime.UtcNow.Ticks - startTime.Ticks) / TimeSpan.TicksPerSecond;   //除10000000调整为10位
         }
 
         public static string Sha1Ss2s(object inputstr)
